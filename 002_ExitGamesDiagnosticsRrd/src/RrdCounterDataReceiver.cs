@@ -208,7 +208,7 @@ namespace ExitGames.Diagnostics.Rrd
 				else if (endpoint.ProtocolType == PgmSocket.PgmProtocolType)
 				{
 					// PGM receivers are created with the high speed intranet option turned off.
-					socketReceiver = new PgmReceiver(endpoint.EndPoint) { UseHighSpeedIntranet = false };
+					socketReceiver = new PgmSocketReceiver(endpoint.EndPoint) { UseHighSpeedIntranet = false };
 				}
 				else
 				{

@@ -37,6 +37,8 @@ namespace ExitGames.Messaging
 
 		internal PeekAction PeekAction { get; set; }
 
+		public IPeekingState State { get { return this.state; } }
+
 		/// <summary>
 		/// Every queue operation below is forwarded to the current state, so the same call behaves
 		/// differently depending on the state.

@@ -23,6 +23,8 @@ namespace ExitGames.Diagnostics.Rrd.Configuration
             Default,
             Fixed,
             Auto,
+            ColorPerSource,
+            ColorPerItem,
         }
 
         public RrdGraphItemElement()

@@ -65,11 +65,13 @@ namespace ExitGames.Messaging.Channels
 			this.serializer = serializer;
 
 			// A null bindInterface is still passed, as a one-element array.
-			this.socketReceiver = new PgmSocketReceiver(ip, port, new[] { bindInterface });
+			var receiver = new PgmSocketReceiver(ip, port, new[] { bindInterface });
+			this.socketReceiver = receiver;
 			this.socketSender = new PgmSocketSender(ip, port, bindInterface);
 			this.disposeSocket = true;
 
 			this.topicSubscriber = new TopicMessageReceiver(this.socketReceiver, this.hostId);
+			receiver.Start();
 		}
 
 		/// <summary>

@@ -1,0 +1,11 @@
+namespace ExitGames.Messaging
+{
+	public enum ThrottledMessageQueueReaderState
+	{
+		Initial,
+		Running,
+		StoppedByUser,
+		StoppedByException,
+		StoppedByTimeout
+	}
+}
