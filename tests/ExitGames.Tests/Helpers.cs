@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Text;
 using System.Threading;
 using ExitGames.Concurrency.Fibers;
@@ -24,7 +25,7 @@ namespace ExitGames.Tests
 
 		public void Deliver(byte[] data)
 		{
-			this.Receive?.Invoke(this, new SocketReceiveEventArgs(data, 0, data.Length, null));
+			this.Receive?.Invoke(this, new SocketReceiveEventArgs(data, 0, data.Length, new IPEndPoint(IPAddress.Loopback, 1)));
 		}
 
 		public void Dispose()

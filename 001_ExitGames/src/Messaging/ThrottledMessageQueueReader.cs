@@ -478,8 +478,9 @@ namespace ExitGames.Messaging
             {
                 this.Logger.InfoFormat("Listening started {0}", this.Paths);
             }
-            this.fiber.Enqueue(() => this.ForAllQueues(q => q.Transit(this, ReadyForPeekingState.Instance)));
+            // Running is set first: peeking starts right after the batch with the transit, and a dispatch can stop the reader before a later action runs.
             this.fiber.Enqueue(() => this.State = ThrottledMessageQueueReaderState.Running);
+            this.fiber.Enqueue(() => this.ForAllQueues(q => q.Transit(this, ReadyForPeekingState.Instance)));
         }
 
         /// <summary>

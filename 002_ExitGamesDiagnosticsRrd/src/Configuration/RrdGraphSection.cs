@@ -69,8 +69,8 @@ namespace ExitGames.Diagnostics.Rrd.Configuration
             // FileMode.Create replaces any existing file.
             using (FileStream stream = File.Open(fileName, FileMode.Create))
             {
-                XmlWriter writer = XmlWriter.Create(stream);
-                this.SerializeElement(writer, false);
+                StreamWriter writer = new StreamWriter(stream);
+                writer.Write(this.SerializeSection(null, "RrdGraphs", ConfigurationSaveMode.Full));
                 writer.Flush();
                 stream.Close();
             }

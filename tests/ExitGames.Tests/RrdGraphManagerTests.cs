@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ExitGames.Diagnostics.Rrd;
+using ExitGames.Diagnostics.Rrd.Configuration;
+using Xunit;
+
+namespace ExitGames.Tests
+{
+	public class RrdGraphManagerTests : IDisposable
+	{
+		private readonly string root = Path.Combine(Path.GetTempPath(), "graph-test-" + Guid.NewGuid());
+
+		public RrdGraphManagerTests()
+		{
+			Directory.CreateDirectory(this.root);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(this.root, true);
+		}
+
+		[Fact]
+		public void DrawsOneGraphPerSenderWithRrdtool()
+		{
+			string data = Path.Combine(this.root, "data");
+			DateTime start = DateTime.UtcNow.AddSeconds(-20);
+			foreach (string sender in new[] { "web1", "web2" })
+			{
+				string folder = Path.Combine(data, sender);
+				Directory.CreateDirectory(folder);
+				new RrdCounterDataFile(folder, "Requests", new RrdSettings()).Update(RrdCounterDataReceiverTests.Samples("Requests", start, 1, 2, 3));
+			}
+
+			RrdGraphManager manager = this.CreateManager(data, "*", "Requests.rrd", "DS");
+			var errors = new List<RrdGraphManager.GraphError>();
+			manager.OnUpdateGraphError += (s, e) => errors.Add(e);
+			manager.Update(0);
+
+			Assert.Empty(errors);
+			foreach (string sender in new[] { "web1", "web2" })
+			{
+				byte[] png = File.ReadAllBytes(Path.Combine(manager.ImagePath, sender, "Requests.png"));
+				Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
+			}
+		}
+
+		[Fact]
+		public void AFailingGraphIsReportedOnceUntilItSucceeds()
+		{
+			string data = Path.Combine(this.root, "data");
+			Directory.CreateDirectory(Path.Combine(data, "web1"));
+			new RrdSettings().CreateRrdFile(Path.Combine(data, "web1", "Requests.rrd"));
+			RrdGraphManager manager = this.CreateManager(data, "web1", "Requests.rrd", "NoSuchSource");
+			var errors = new List<RrdGraphManager.GraphError>();
+			manager.OnUpdateGraphError += (s, e) => errors.Add(e);
+
+			manager.Update(0);
+			manager.Update(0);
+
+			Assert.Equal("Requests.png", errors.Single().GraphElement.FileName);
+		}
+
+		[Fact]
+		public void GraphConfigRoundTripsThroughFiles()
+		{
+			var element = new RrdGraphElement { FileName = "Requests.png", Sender = "web1;web2", Title = "Requests", Width = 640, LowerLimit = 0 };
+			element.Items.Add(new RrdGraphItemElement("Requests.rrd", RrdNet.RrdAggregateFunction.MAX) { DataSource = "DS", Stack = true });
+			string file = Path.Combine(this.root, "graph.xml");
+			var section = new RrdGraphSection();
+			section.Graphs.Add(element);
+			section.SerializeToFile(file);
+			RrdGraphElement loaded = RrdGraphSection.LoadFromFile(file).Graphs.Cast<RrdGraphElement>().Single();
+			Assert.Equal("web1;web2", loaded.Sender);
+			Assert.Equal("Requests", loaded.Title);
+			Assert.Equal(640, loaded.Width);
+			Assert.Equal(0, loaded.LowerLimit);
+			Assert.Null(loaded.UpperLimit);
+			RrdGraphItemElement item = loaded.Items.Cast<RrdGraphItemElement>().Single();
+			Assert.Equal(RrdNet.RrdAggregateFunction.MAX, item.ConsolidationFunction);
+			Assert.True(item.Stack);
+		}
+
+		[Fact]
+		public void TryLoadFromFileReportsAMalformedFile()
+		{
+			string file = Path.Combine(this.root, "bad.config");
+			File.WriteAllText(file, "<RrdGraphs><add fileName=\"a.png\" timeSpan=\"not a time\"><Items /></add></RrdGraphs>");
+
+			RrdGraphSection section;
+			string message;
+			Assert.False(RrdGraphSection.TryLoadFromFile(file, out section, out message));
+			Assert.Null(section);
+			Assert.NotEmpty(message);
+		}
+
+		private RrdGraphManager CreateManager(string data, string sender, string rrdFile, string dataSource)
+		{
+			string config = Path.Combine(this.root, "graphs.config");
+			File.WriteAllText(
+				config,
+				"<RrdGraphs><add fileName=\"Requests.png\" sender=\"" + sender + "\"><Items><add fileName=\"" + rrdFile + "\" dataSource=\"" + dataSource + "\" /></Items></add></RrdGraphs>");
+			var manager = new RrdGraphManager(data, Path.Combine(this.root, "images"));
+			manager.LoadConfig(config);
+			return manager;
+		}
+	}
+}
