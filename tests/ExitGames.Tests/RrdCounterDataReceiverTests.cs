@@ -78,6 +78,7 @@ namespace ExitGames.Tests
 				this.Send(port, Environment.MachineName);
 				this.Send(port, "web1");
 				Wait.Until(() => receiver.GetSenderNames().Contains("web1"));
+				Assert.Equal(new HashSet<string> { Environment.MachineName, "web1" }, new HashSet<string>(receiver.GetSenderNames()));
 
 				receiver.SenderFilter.Add("web2");
 				this.Send(port, "web2");
@@ -86,7 +87,7 @@ namespace ExitGames.Tests
 				receiver.SenderFilter.Add("127.0.0.1");
 				this.Send(port, string.Empty);
 				Wait.Until(() => receiver.GetSenderNames().Length == 4);
-				Assert.Equal(new[] { "127.0.0.1", Environment.MachineName, "web1", "web2" }, receiver.GetSenderNames().OrderBy(s => s, StringComparer.Ordinal));
+				Assert.Equal(new HashSet<string> { "127.0.0.1", Environment.MachineName, "web1", "web2" }, new HashSet<string>(receiver.GetSenderNames()));
 			}
 		}
 
