@@ -28,8 +28,9 @@ namespace CounterGraphExample
 			{
 				receiver.Start();
 
-				// four packages from each sender, each with the samples of five seconds
+				// four packages from each sender, each with the samples of five seconds, on whole seconds
 				DateTime start = DateTime.UtcNow.AddSeconds(-20);
+				start = start.AddTicks(-(start.Ticks % TimeSpan.TicksPerSecond));
 				for (int package = 0; package < 4; package++)
 				{
 					client.Send(endPoint.Address, endPoint.Port, "server1", start, package, i => 10 + i);
