@@ -22,7 +22,7 @@ namespace ExitGames.Tests
 
 			using (ThrottledMessageQueueReader reader = this.CreateReader())
 			{
-				reader.MaxDispatchCountPerInterval = 2;
+				reader.DispatchInterval = TimeSpan.FromMilliseconds(50);
 				reader.Dispatch += (r, q, message) =>
 				{
 					queuedWhileDispatched &= this.Contains(message.Id);
