@@ -29,13 +29,8 @@ namespace ExitGames.Diagnostics.Monitoring
 			{
 				package = CounterSamplesPackage.Deserialize(e.Buffer, e.Offset, e.BytesReceived);
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (ex is IOException || ex is FormatException || ex is ArgumentException)
 			{
-				if (!(ex is IOException || ex is FormatException || ex is ArgumentException))
-				{
-					throw;
-				}
-
 				if (log.IsWarnEnabled)
 				{
 					log.WarnFormat("could not read counter samples from {0}: {1}", e.RemoteEndPoint, ex.Message);

@@ -49,19 +49,9 @@ namespace ExitGames.Messaging.Channels
 					return true;
 				}
 			}
-			catch (ArgumentException)
+			catch (Exception ex) when (ex is ArgumentException || ex is IOException || ex is FormatException)
 			{
-				// fewer than 16 bytes for the host id
-				return false;
-			}
-			catch (IOException)
-			{
-				// truncated topic or length
-				return false;
-			}
-			catch (FormatException)
-			{
-				// malformed topic length
+				// fewer than 16 bytes for the host id, a truncated topic or length, a malformed topic length
 				return false;
 			}
 		}
