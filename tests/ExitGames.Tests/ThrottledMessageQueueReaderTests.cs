@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Messaging;
+using System.Reflection;
 using System.Threading;
+using ExitGames.Concurrency.Core;
 using ExitGames.Messaging;
 using Xunit;
 
@@ -130,6 +133,49 @@ namespace ExitGames.Tests
 				Assert.True(stopped.Wait(5000));
 				Assert.Equal(ThrottledMessageQueueReaderState.StoppedByUser, reader.State);
 				Assert.True(reader.IsStopped);
+			}
+		}
+
+		[Fact]
+		public void ARestartKeepsTheConfiguredNumberOfConcurrentDispatches()
+		{
+			var release = new ManualResetEventSlim();
+			int running = 0;
+
+			using (ThrottledMessageQueueReader reader = this.CreateReader())
+			{
+				reader.Dispatch += (r, q, message) =>
+				{
+					Interlocked.Increment(ref running);
+					release.Wait(10000);
+					Interlocked.Decrement(ref running);
+				};
+				reader.Start();
+				reader.Stop();
+				reader.Start();
+				this.Send("one", "two");
+
+				Wait.Until(() => Volatile.Read(ref running) > 0);
+				Thread.Sleep(500);
+				Assert.Equal(1, Volatile.Read(ref running));
+				release.Set();
+			}
+		}
+
+		[Fact]
+		public void AFailingActionOfABatchLetsTheRestOfTheBatchRun()
+		{
+			using (ThrottledMessageQueueReader reader = this.CreateReader())
+			{
+				var errors = new List<Exception>();
+				reader.Error += (r, ex) => errors.Add(ex);
+				var executor = (IExecutor)Activator.CreateInstance(typeof(ThrottledMessageQueueReader).GetNestedType("BatchExecutor", BindingFlags.NonPublic), reader);
+				bool ranAfter = false;
+
+				executor.Execute(new List<Action> { () => { throw new InvalidOperationException("removal failed"); }, () => ranAfter = true });
+
+				Assert.True(ranAfter);
+				Assert.Equal("removal failed", errors.Single().Message);
 			}
 		}
 

@@ -30,15 +30,19 @@ namespace ExitGames.Messaging
             {
                 try
                 {
+                    // a failing action stops the reader, but the rest of the batch still runs
                     foreach (var actionItem in actionList)
                     {
-                        actionItem();
+                        try
+                        {
+                            actionItem();
+                        }
+                        catch (Exception ex)
+                        {
+                            reader.InvokeError(ex);
+                            this.reader.StopPeeking(ThrottledMessageQueueReaderState.StoppedByException);
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    reader.InvokeError(ex);
-                    this.reader.StopPeeking(ThrottledMessageQueueReaderState.StoppedByException);
                 }
                 finally
                 {
@@ -469,7 +473,8 @@ namespace ExitGames.Messaging
                 msmq.StopEvent.Reset();
                 msmq.Cursor = msmq.CreateCursor();
             });
-            for (int i = 0; i < this.MaxDispatchCountPerInterval; i++)
+            // slots left from an earlier run count, so a restart keeps MaxDispatchCountPerInterval slots
+            for (int i = this.readySlots.Count + this.dormantSlots.Count; i < this.MaxDispatchCountPerInterval; i++)
             {
                 this.readySlots.Enqueue(new DispatchSlot());
             }
@@ -515,9 +520,15 @@ namespace ExitGames.Messaging
         /// </summary>
         public void Dispose()
         {
-            this.Stop();
-            this.ForAllQueues(q => q.Dispose());
-            this.fiber.Dispose();
+            try
+            {
+                this.Stop();
+            }
+            finally
+            {
+                this.ForAllQueues(q => q.Dispose());
+                this.fiber.Dispose();
+            }
         }
 
         private bool DispatchMessage(ThrottledMessageQueue sender, Message message)

@@ -99,12 +99,11 @@ namespace ExitGames.Messaging.Channels
 		{
 			// Channels are disposed before the sockets they send and receive through.
 			base.Dispose();
+			this.topicSubscriber.Dispose();
 
 			if (this.disposeSocket)
 			{
 				this.socketSender.Dispose();
-				// The topic receiver stays attached to this receiver's Receive event, since it is
-				// never disposed here.
 				this.socketReceiver.Dispose();
 			}
 		}
