@@ -7,8 +7,7 @@ namespace ExitGames.Diagnostics.Rrd
     {
         /// <summary>
         /// Rooted paths pass through unchanged. Relative paths resolve against the executing
-        /// assembly's folder. When the assembly has no location, the current directory is returned
-        /// without appending path.
+        /// assembly's folder, or against the current directory when the assembly has no location.
         /// </summary>
         public static string GetPathFromExecutingAssmbly(string path)
         {
@@ -20,7 +19,7 @@ namespace ExitGames.Diagnostics.Rrd
             Assembly assm = Assembly.GetExecutingAssembly();
             if (string.IsNullOrEmpty(assm.Location))
             {
-                return Directory.GetCurrentDirectory();
+                return Path.Combine(Directory.GetCurrentDirectory(), path);
             }
 
             string location = Path.GetDirectoryName(assm.Location);

@@ -553,28 +553,31 @@ namespace ExitGames.Diagnostics.Rrd
 				// working directory or PATH.
 				try
 				{
-					var rrdTool = new Process();
-					rrdTool.StartInfo.FileName = "rrdtool.exe";
-					rrdTool.StartInfo.UseShellExecute = false;
-					rrdTool.StartInfo.CreateNoWindow = false;
-					rrdTool.StartInfo.Arguments = graph.ToString();
-					rrdTool.StartInfo.RedirectStandardOutput = true;
-					rrdTool.StartInfo.RedirectStandardError = true;
-					rrdTool.Start();
-					// Output is redirected but read only after the process exits; a process that
-					// fills the pipe buffer can block here.
-					rrdTool.WaitForExit();
+					using (var rrdTool = new Process())
+					{
+						rrdTool.StartInfo.FileName = "rrdtool.exe";
+						rrdTool.StartInfo.UseShellExecute = false;
+						rrdTool.StartInfo.CreateNoWindow = false;
+						rrdTool.StartInfo.Arguments = graph.ToString();
+						rrdTool.StartInfo.RedirectStandardOutput = true;
+						rrdTool.StartInfo.RedirectStandardError = true;
+						rrdTool.Start();
+						// Both redirected outputs are read while the process runs, so it cannot
+						// block on a full pipe.
+						var error = rrdTool.StandardError.ReadToEndAsync();
+						rrdTool.StandardOutput.ReadToEnd();
+						rrdTool.WaitForExit();
 
-					if (rrdTool.ExitCode == 0)
-					{
-						// A success clears the stored error, so the next failure is reported
-						// again.
-						graphErrors.Remove(graphElement.FileName);
-					}
-					else
-					{
-						string error = rrdTool.StandardError.ReadToEnd();
-						this.RaiseGraphError(graphElement, error);
+						if (rrdTool.ExitCode == 0)
+						{
+							// A success clears the stored error, so the next failure is reported
+							// again.
+							graphErrors.Remove(graphElement.FileName);
+						}
+						else
+						{
+							this.RaiseGraphError(graphElement, error.Result);
+						}
 					}
 				}
 				catch (Exception ex)

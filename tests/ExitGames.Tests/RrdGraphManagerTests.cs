@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using ExitGames.Diagnostics.Rrd;
 using ExitGames.Diagnostics.Rrd.Configuration;
 using Xunit;
@@ -34,7 +35,8 @@ namespace ExitGames.Tests
 				new RrdCounterDataFile(folder, "Requests", new RrdSettings()).Update(RrdCounterDataReceiverTests.Samples("Requests", start, 1, 2, 3));
 			}
 
-			RrdGraphManager manager = this.CreateManager(data, "*", "Requests.rrd", "DS");
+			// no dataSource attribute: the default names the source that the receiver writes
+			RrdGraphManager manager = this.CreateManager(data, "*", "Requests.rrd", null);
 			var errors = new List<RrdGraphManager.GraphError>();
 			manager.OnUpdateGraphError += (s, e) => errors.Add(e);
 			manager.Update(0);
@@ -61,6 +63,32 @@ namespace ExitGames.Tests
 			manager.Update(0);
 
 			Assert.Equal("Requests.png", errors.Single().GraphElement.FileName);
+		}
+
+		[Fact]
+		public void AToolThatWritesMoreThanAPipeHoldsDoesNotBlockTheUpdate()
+		{
+			// a stand-in rrdtool.exe, first on PATH, that fills both redirected pipes and fails
+			string bin = Path.Combine(this.root, "bin");
+			Directory.CreateDirectory(bin);
+			string tool = Path.Combine(bin, "rrdtool.exe");
+			File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr \\0 x\nhead -c 200000 /dev/zero | tr \\0 x >&2\nexit 1\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
+			RrdGraphManager manager = this.CreateManager(Path.Combine(this.root, "data"), "web1", "Requests.rrd", null);
+			var errors = new List<RrdGraphManager.GraphError>();
+			manager.OnUpdateGraphError += (s, e) => errors.Add(e);
+			string path = Environment.GetEnvironmentVariable("PATH");
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			try
+			{
+				Assert.True(Task.Run(() => manager.Update(0)).Wait(10000), "the update blocked");
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+			}
+
+			Assert.Equal(200000, errors.Single().Exception.Message.Length);
 		}
 
 		[Fact]
@@ -101,7 +129,7 @@ namespace ExitGames.Tests
 			string config = Path.Combine(this.root, "graphs.config");
 			File.WriteAllText(
 				config,
-				"<RrdGraphs><add fileName=\"Requests.png\" sender=\"" + sender + "\"><Items><add fileName=\"" + rrdFile + "\" dataSource=\"" + dataSource + "\" /></Items></add></RrdGraphs>");
+				"<RrdGraphs><add fileName=\"Requests.png\" sender=\"" + sender + "\"><Items><add fileName=\"" + rrdFile + "\"" + (dataSource == null ? "" : " dataSource=\"" + dataSource + "\"") + " /></Items></add></RrdGraphs>");
 			var manager = new RrdGraphManager(data, Path.Combine(this.root, "images"));
 			manager.LoadConfig(config);
 			return manager;

@@ -56,7 +56,7 @@ namespace ExitGames.Diagnostics.Rrd.Configuration
             set { this["sender"] = value; }
         }
 
-        [ConfigurationProperty("dataSource", IsRequired = false, DefaultValue = "AVERAGE")]
+        [ConfigurationProperty("dataSource", IsRequired = false, DefaultValue = "DS")]
         public string DataSource
         {
             get { return (string)this["dataSource"]; }
