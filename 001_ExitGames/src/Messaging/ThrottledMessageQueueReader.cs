@@ -68,10 +68,10 @@ namespace ExitGames.Messaging
         }
         private sealed class PeekingState : IPeekingState
         {
-            public static readonly PeekingState Instance = new ThrottledMessageQueueReader.PeekingState();
+            public static readonly PeekingState Instance = new PeekingState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.ReadyForPeekingState.Instance);
+                queue.Transit(reader, ReadyForPeekingState.Instance);
             }
             public void Ready(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
@@ -81,7 +81,7 @@ namespace ExitGames.Messaging
             }
             public void Stop(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.PeekingStoppingState.Instance);
+                queue.Transit(reader, PeekingStoppingState.Instance);
             }
             public void Wait(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
@@ -90,10 +90,10 @@ namespace ExitGames.Messaging
         }
         private sealed class PeekingStoppingState : IPeekingState
         {
-            public static readonly PeekingStoppingState Instance = new ThrottledMessageQueueReader.PeekingStoppingState();
+            public static readonly PeekingStoppingState Instance = new PeekingStoppingState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.StoppingState.Instance);
+                queue.Transit(reader, StoppingState.Instance);
             }
             public void Ready(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
@@ -110,7 +110,7 @@ namespace ExitGames.Messaging
         }
         private sealed class ReadyForPeekingState : IPeekingState
         {
-            public static readonly ReadyForPeekingState Instance = new ThrottledMessageQueueReader.ReadyForPeekingState();
+            public static readonly ReadyForPeekingState Instance = new ReadyForPeekingState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
                 throw new NotSupportedException();
@@ -125,20 +125,20 @@ namespace ExitGames.Messaging
                     reader.Logger.DebugFormat("BeginPeek at {0}", queue.Path);
                 }
                 queue.BeginPeek(reader.PeekTimeout, queue.Cursor, queue.PeekAction, queue, reader.PeekCompleted);
-                queue.Transit(reader, ThrottledMessageQueueReader.PeekingState.Instance);
+                queue.Transit(reader, PeekingState.Instance);
             }
             public void Stop(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.StoppingState.Instance);
+                queue.Transit(reader, StoppingState.Instance);
             }
             public void Wait(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.WaitingState.Instance);
+                queue.Transit(reader, WaitingState.Instance);
             }
         }
         private sealed class StoppedState : IPeekingState
         {
-            public static readonly StoppedState Instance = new ThrottledMessageQueueReader.StoppedState();
+            public static readonly StoppedState Instance = new StoppedState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
             }
@@ -157,7 +157,7 @@ namespace ExitGames.Messaging
         }
         private sealed class StoppingState : IPeekingState
         {
-            public static readonly StoppingState Instance = new ThrottledMessageQueueReader.StoppingState();
+            public static readonly StoppingState Instance = new StoppingState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
             }
@@ -168,7 +168,7 @@ namespace ExitGames.Messaging
             {
                 if (reader.currentDispatch.Count == reader.currentDispatchTimeouts)
                 {
-                    queue.Transit(reader, ThrottledMessageQueueReader.StoppedState.Instance);
+                    queue.Transit(reader, StoppedState.Instance);
                     if (reader.Logger.IsDebugEnabled)
                     {
                         reader.Logger.DebugFormat("Listening stopped {0}", queue.Path);
@@ -195,21 +195,21 @@ namespace ExitGames.Messaging
         }
         private sealed class WaitingState : IPeekingState
         {
-            public static readonly WaitingState Instance = new ThrottledMessageQueueReader.WaitingState();
+            public static readonly WaitingState Instance = new WaitingState();
             public void Completed(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.ReadyForPeekingState.Instance);
+                queue.Transit(reader, ReadyForPeekingState.Instance);
             }
             public void Ready(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.ReadyForPeekingState.Instance);
+                queue.Transit(reader, ReadyForPeekingState.Instance);
             }
             public void Start(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
             }
             public void Stop(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
-                queue.Transit(reader, ThrottledMessageQueueReader.StoppingState.Instance);
+                queue.Transit(reader, StoppingState.Instance);
             }
             public void Wait(ThrottledMessageQueue queue, ThrottledMessageQueueReader reader)
             {
@@ -221,7 +221,7 @@ namespace ExitGames.Messaging
 
         private readonly HashSet<string> currentDispatch;
         private readonly Queue<DispatchSlot> dormantSlots;
-        private readonly PoolFiber fiber = new PoolFiber();
+        private readonly PoolFiber fiber;
         private readonly ThrottledMessageQueue[] messageQueues;
         private readonly Queue<DispatchSlot> readySlots;
         private int currentDispatchTimeouts;
