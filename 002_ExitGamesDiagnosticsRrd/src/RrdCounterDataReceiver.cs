@@ -104,20 +104,18 @@ namespace ExitGames.Diagnostics.Rrd
 				socketEndPoints.Add(new SocketEndPoint(endPoint, protocol));
 			}
 
+			var sender = new List<SenderElement>();
+			// With no senders element the filter list stays empty, which lets every sender
+			// through.
+			if (configSection.SenderFilter != null)
 			{
-				var sender = new List<SenderElement>();
-				// With no senders element the filter list stays empty, which lets every sender
-				// through.
-				if (configSection.SenderFilter != null)
+				foreach (SenderElement element in configSection.SenderFilter)
 				{
-					foreach (SenderElement element in configSection.SenderFilter)
-					{
-						sender.Add(element);
-					}
+					sender.Add(element);
 				}
-
-				Initialize(socketEndPoints, settings, sender);
 			}
+
+			Initialize(socketEndPoints, settings, sender);
 		}
 
 		#endregion
@@ -230,15 +228,12 @@ namespace ExitGames.Diagnostics.Rrd
 
 		#region Fields
 
-		#region Fields
-
 		private List<ISocketReceiver> socketReceiverList;
 
 		private List<CounterSampleReceiver> counterReceiverList;
 
 		private RrdCounterDataWriter counterDataWriter;
 
-		#endregion
 		#endregion
 	}
 }

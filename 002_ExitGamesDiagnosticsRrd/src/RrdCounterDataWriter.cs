@@ -25,14 +25,12 @@ namespace ExitGames.Diagnostics.Rrd
 		#endregion
 
 		#region Fields
-		#region Fields
 
 		private readonly RrdSettings settings;
 
 		private readonly PoolFiber fiber;
 
 		private readonly Dictionary<string, RrdCounterDataContainer> sender;
-		#endregion
 
 		private readonly HashSet<string> filter = new HashSet<string>();
 
