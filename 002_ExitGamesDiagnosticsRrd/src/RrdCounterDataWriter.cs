@@ -30,7 +30,7 @@ namespace ExitGames.Diagnostics.Rrd
 
 		private readonly PoolFiber fiber;
 
-		private readonly Dictionary<string, RrdCounterDataContainer> sender;
+		private readonly Dictionary<string, RrdCounterDataContainer> containers;
 
 		private readonly HashSet<string> filter = new HashSet<string>();
 
@@ -45,7 +45,7 @@ namespace ExitGames.Diagnostics.Rrd
 		public RrdCounterDataWriter(RrdSettings settings, IEnumerable<SenderElement> sender)
 		{
 			this.settings = settings;
-			this.sender = new Dictionary<string, RrdCounterDataContainer>();
+			this.containers = new Dictionary<string, RrdCounterDataContainer>();
 
 			if (sender != null)
 			{
@@ -90,10 +90,10 @@ namespace ExitGames.Diagnostics.Rrd
 		public string[] GetSenderNames()
 		{
 			// Taken because the fiber may add a sender while another thread reads the keys.
-			lock (this.sender)
+			lock (this.containers)
 			{
-				var array = new string[this.sender.Keys.Count];
-				this.sender.Keys.CopyTo(array, 0);
+				var array = new string[this.containers.Keys.Count];
+				this.containers.Keys.CopyTo(array, 0);
 				return array;
 			}
 		}
@@ -143,7 +143,7 @@ namespace ExitGames.Diagnostics.Rrd
 
 			RrdCounterDataContainer value;
 			// The lookup needs no lock, because only this fiber adds entries.
-			if (!this.sender.TryGetValue(senderId, out value))
+			if (!this.containers.TryGetValue(senderId, out value))
 			{
 				// Create container folder
 				string senderPath = Path.Combine(this.settings.BasePath, senderId);
@@ -162,9 +162,9 @@ namespace ExitGames.Diagnostics.Rrd
 				// Create a new container
 				value = new RrdCounterDataContainer(senderPath, this.settings);
 
-				lock (sender)
+				lock (this.containers)
 				{
-					this.sender.Add(senderId, value);
+					this.containers.Add(senderId, value);
 				}
 			}
 
