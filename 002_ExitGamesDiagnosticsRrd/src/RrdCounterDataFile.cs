@@ -98,9 +98,9 @@ namespace ExitGames.Diagnostics.Rrd
                 // Only samples at least one whole Unix second after the last stored update are
                 // added; earlier or same-second samples are dropped. LastTimestamp does not change
                 // inside this loop.
-                long dataSourceTime = RrdTool.ToUnixTime(this.LastTimestamp);
-                long tempTime = RrdTool.ToUnixTime(time);
-                if ((tempTime - dataSourceTime) >= 1)
+                long lastUpdateTime = RrdTool.ToUnixTime(this.LastTimestamp);
+                long sampleTime = RrdTool.ToUnixTime(time);
+                if ((sampleTime - lastUpdateTime) >= 1)
                 {
                     foreach (RrdDataSource definition in this.rrdSettings.RrdInfo.DataSources)
                     {
@@ -112,7 +112,7 @@ namespace ExitGames.Diagnostics.Rrd
                         }
                         else
                         {
-                            dataSet.SetValue(definition.Name, time, (decimal)(float)sample.Value);
+                            dataSet.SetValue(definition.Name, time, (decimal)sample.Value);
                         }
                     }
                 }
