@@ -43,7 +43,7 @@ namespace ExitGames.Diagnostics.Rrd
         {
             // This runs before a derived constructor body, so CreateReceiver must not rely on
             // state that a derived constructor sets.
-            this.Initialze(endPoints, rrdSettings);
+            this.Initialize(endPoints, rrdSettings);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace ExitGames.Diagnostics.Rrd
                 endPoints.Add(endPoint);
             }
 
-            this.Initialze(endPoints, settings);
+            this.Initialize(endPoints, settings);
         }
 
         #endregion
@@ -148,7 +148,7 @@ namespace ExitGames.Diagnostics.Rrd
 
         #region Private Methods
 
-        private void Initialze(IEnumerable<IPEndPoint> endPoints, RrdSettings rrdSettings)
+        private void Initialize(IEnumerable<IPEndPoint> endPoints, RrdSettings rrdSettings)
         {
             // The writer is created before any receiver so it exists when the first channel is
             // subscribed.

@@ -148,13 +148,13 @@ namespace ExitGames.Threading
 		{
 			using (WriteLock.Enter(this.readerWriterLock))
 			{
-				T topic;
-				if (this.items.TryGetValue(key, out topic))
+				T value;
+				if (this.items.TryGetValue(key, out value))
 				{
 					this.items.Remove(key);
 					// DisposeItem runs while the write lock is held; it must not reenter this
 					// collection.
-					DisposeItem(key, topic);
+					DisposeItem(key, value);
 					return true;
 				}
 			}

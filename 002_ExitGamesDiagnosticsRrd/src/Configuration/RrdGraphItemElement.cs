@@ -32,10 +32,10 @@ namespace ExitGames.Diagnostics.Rrd.Configuration
         }
 
         [CLSCompliant(false)]
-        public RrdGraphItemElement(string rrdFileName, RrdAggregateFunction cosolidationFunction)
+        public RrdGraphItemElement(string rrdFileName, RrdAggregateFunction consolidationFunction)
         {
             this.RrdFileName = rrdFileName;
-            this.ConsolidationFunction = cosolidationFunction;
+            this.ConsolidationFunction = consolidationFunction;
         }
 
         /// <summary>
