@@ -2,8 +2,7 @@ namespace ExitGames.Diagnostics.Rrd
 {
     using System;
     using System.Net;
-
-    using IPEndPoint = System.Net.IPEndPoint;
+    using System.Net.Sockets;
 
     /// <summary>
     /// Pairs an IP endpoint with the transport protocol used to reach it; both values are set once
@@ -16,7 +15,7 @@ namespace ExitGames.Diagnostics.Rrd
         /// </summary>
         /// <param name="endPoint">The IP endpoint.</param>
         /// <param name="protocolType">Type of the protocol.</param>
-        public SocketEndPoint(IPEndPoint endPoint, System.Net.Sockets.ProtocolType protocolType)
+        public SocketEndPoint(IPEndPoint endPoint, ProtocolType protocolType)
         {
             this.EndPoint = endPoint;
             this.ProtocolType = protocolType;
@@ -32,6 +31,6 @@ namespace ExitGames.Diagnostics.Rrd
         /// Gets the protocol type.
         /// </summary>
         /// <value>The type of the protocol.</value>
-        public System.Net.Sockets.ProtocolType ProtocolType { get; private set; }
+        public ProtocolType ProtocolType { get; private set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ExitGames.Concurrency.Channels;
 using ExitGames.Logging;
 using ExitGames.Net.Sockets;
 
@@ -69,7 +70,7 @@ namespace ExitGames.Messaging.Channels
 		/// Joins a topic.
 		/// </summary>
 		[CLSCompliant(false)]
-		public TopicSubscription<T> Subscribe<T>(string topic, ExitGames.Concurrency.Channels.IPublisher<T> targetPublisher,
+		public TopicSubscription<T> Subscribe<T>(string topic, IPublisher<T> targetPublisher,
 		                                         IMessageSerializer<T> serializer)
 		{
 			return new TopicSubscription<T>(this, topic, targetPublisher, serializer);

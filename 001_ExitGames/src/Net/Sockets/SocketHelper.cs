@@ -1,8 +1,6 @@
 using System;
 using System.Net.Sockets;
 
-using String = System.String;
-
 
 namespace ExitGames.Net.Sockets
 {
