@@ -14,7 +14,7 @@ namespace ExitGames.Messaging.Channels
 	/// All messages of the currently joined topics will be received.
 	/// </para>
 	/// <para>
-	/// Use <see cref="Subscribe"/> to join topics. The method will return a <see cref="TopicSubscription"/> handle,
+	/// Use <see cref="Subscribe"/> to join topics. The method will return a <see cref="TopicSubscription{T}"/> handle,
 	/// which you need to dispose when you leave a topic.
 	/// </para>
 	/// <para>

@@ -5,11 +5,10 @@ using ExitGames.Logging;
 
 namespace ExitGames.Messaging.Channels
 {
-	// < T >: the message type
-
 	/// <summary>
 	/// A record that specifies that the topic subscriber wants to receive messages about a particular subject. 
 	/// </summary>
+	/// <typeparam name="T">The message type.</typeparam>
 	public class TopicSubscription<T> : IDisposable
 	{
 		private static readonly ILogger log = LogManager.GetCurrentClassLogger();
