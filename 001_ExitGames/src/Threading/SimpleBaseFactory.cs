@@ -92,13 +92,10 @@ namespace ExitGames.Threading
 		/// </returns>
 		public bool Exists(S key, out T value)
 		{
-			bool existed;
 			using (ReadLock.Enter(readerWriterLock))
 			{
-				existed = this.items.TryGetValue(key, out value);
+				return this.items.TryGetValue(key, out value);
 			}
-
-			return existed;
 		}
 
 		/// <summary>
