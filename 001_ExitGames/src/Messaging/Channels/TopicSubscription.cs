@@ -87,7 +87,7 @@ namespace ExitGames.Messaging.Channels
 		/// <param name="message">The messagr.</param>
 		public void ReceiveMessage(TopicMessage message)
 		{
-			// Exact ordinal, case-sensitive match; topics differing only in case are treated as
+			// Case-sensitive, culture-aware match; topics differing only in case are treated as
 			// different topics.
 			if (String.Compare(message.Topic, this.topic, false) == 0)
 			{
