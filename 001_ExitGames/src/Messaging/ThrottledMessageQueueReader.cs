@@ -433,10 +433,10 @@ namespace ExitGames.Messaging
 
         public void InvokeError(Exception ex)
         {
-            Action<ThrottledMessageQueueReader, Exception> temp = this.errorEvent;
-            if (temp != null)
+            Action<ThrottledMessageQueueReader, Exception> handler = this.errorEvent;
+            if (handler != null)
             {
-                temp(this, ex);
+                handler(this, ex);
             }
             else
             {
@@ -447,10 +447,10 @@ namespace ExitGames.Messaging
 
         public void InvokeTimeout(Message message)
         {
-            Action<ThrottledMessageQueueReader, Message> temp = this.timeoutEvent;
-            if (temp != null)
+            Action<ThrottledMessageQueueReader, Message> handler = this.timeoutEvent;
+            if (handler != null)
             {
-                temp(this, message);
+                handler(this, message);
             }
         }
 
@@ -547,11 +547,11 @@ namespace ExitGames.Messaging
                 this.Logger.DebugFormat("Dispatch message {0}\\{1}; {2} in progress, {3} dormant, {4} timeouts",
                     sender.Path, message.Label, this.currentDispatch.Count, this.dormantSlots.Count, this.currentDispatchTimeouts);
             }
-            MessageDispatchEventHandler temp = this.dispatchEvent;
-            if (temp != null)
+            MessageDispatchEventHandler handler = this.dispatchEvent;
+            if (handler != null)
             {
                 slot.Timer = this.fiber.Schedule(() => this.DispatchMessageTimeout(slot, messageId), (long)this.DispatchTimeout.TotalMilliseconds);
-                temp.BeginInvoke(this, sender, message, ar => this.DispatchMessageCallback(ar, slot), temp);
+                handler.BeginInvoke(this, sender, message, ar => this.DispatchMessageCallback(ar, slot), handler);
             }
             else
             {
@@ -679,10 +679,10 @@ namespace ExitGames.Messaging
 
         private void InvokeStopped()
         {
-            Action<ThrottledMessageQueueReader> temp = this.stoppedEvent;
-            if (temp != null)
+            Action<ThrottledMessageQueueReader> handler = this.stoppedEvent;
+            if (handler != null)
             {
-                temp(this);
+                handler(this);
             }
         }
 
