@@ -77,12 +77,17 @@ namespace ExitGames.Tests
 			var release = new ManualResetEventSlim();
 			var timedOut = new BlockingCollection<string>();
 			var stopped = new ManualResetEventSlim();
+			var dispatched = new BlockingCollection<string>();
 
 			using (ThrottledMessageQueueReader reader = this.CreateReader())
 			{
 				reader.DispatchTimeout = TimeSpan.FromMilliseconds(100);
 				reader.MaxDispatchTimeoutCount = 0;
-				reader.Dispatch += (r, q, message) => release.Wait(10000);
+				reader.Dispatch += (r, q, message) =>
+				{
+					dispatched.Add((string)message.Body);
+					release.Wait(10000);
+				};
 				reader.Timeout += (r, message) => timedOut.Add((string)message.Body);
 				reader.Stopped += r => stopped.Set();
 				reader.Start();
@@ -91,6 +96,13 @@ namespace ExitGames.Tests
 				Assert.True(stopped.Wait(5000));
 				Assert.Equal(ThrottledMessageQueueReaderState.StoppedByTimeout, reader.State);
 				release.Set();
+
+				// started again once the slow dispatch is done, the reader dispatches what is queued
+				Wait.Until(() => this.Count() == 0);
+				this.Send("next");
+				reader.Start();
+				Assert.Equal("slow", this.Take(dispatched));
+				Assert.Equal("next", this.Take(dispatched));
 			}
 		}
 

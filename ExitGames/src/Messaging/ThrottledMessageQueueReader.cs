@@ -643,7 +643,7 @@ namespace ExitGames.Messaging
             this.InvokeTimeout(message);
             if (this.currentDispatchTimeouts > this.MaxDispatchTimeoutCount)
             {
-                this.dormantSlots.Enqueue(new DispatchSlot());
+                this.EnqueueSlot(new DispatchSlot());
                 this.Logger.WarnFormat("Stop listening {0} after {1} dispatch timeouts",
                     this.Paths, this.currentDispatchTimeouts);
                 this.StopPeeking(ThrottledMessageQueueReaderState.StoppedByTimeout);
